@@ -13,7 +13,7 @@ namespace Zenletia.Vertex.MSBuild
         private ITaskItem[] sourceFiles;
 
         private String _xmlTag;
-        private String _searchAttributeTag;
+        private String _searchAttributeTag = String.Empty;
         private String _searchAttributeValue;
         
         private String _modifiedValue;
@@ -44,7 +44,6 @@ namespace Zenletia.Vertex.MSBuild
             }
         }
 
-        [Required]
         public String SearchAttributeTag
         {
             get
@@ -154,7 +153,6 @@ namespace Zenletia.Vertex.MSBuild
                         }
 
                         doc.Save(_fileName);
-                        return true;
                     }
                     else
                     {
