@@ -13,6 +13,8 @@ namespace SomeUsefulTasks.Tests
             </Project>
             """;
 
+        private static readonly string NoReferences = TaskRun.SampleProject.Replace("<Reference Include=\"System\" />", "");
+
         private const string AddOther = "<SomeUsefulTasks.MSBuild.AddProjectReference SourceFiles='a/A.csproj' AbsolutePathToProject='$(MSBuildThisFileDirectory)b/B.csproj' />";
 
         [Fact]
@@ -25,6 +27,10 @@ namespace SomeUsefulTasks.Tests
             Assert.Contains($"<ProjectReference Include=\"{Path.Combine("..", "b", "B.csproj")}\">", project);
             Assert.Contains("<Project>{0B0B0B0B-0000-4000-8000-00000000000B}</Project>", project);
             Assert.Contains("<Name>B</Name>", project);
+
+            using var noReferences = new TaskRun(AddOther, ("a/A.csproj", NoReferences), ("b/B.csproj", OtherProject));
+            Assert.Equal(0, noReferences.ExitCode);
+            Assert.Contains("<Project>{0B0B0B0B-0000-4000-8000-00000000000B}</Project>", noReferences.Read("a/A.csproj"));
         }
 
         [Fact]
@@ -59,6 +65,10 @@ namespace SomeUsefulTasks.Tests
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("<Reference Include=\"System.Xml\" />", run.Read("A.csproj"));
+
+            using var noReferences = new TaskRun("<SomeUsefulTasks.MSBuild.AddSimpleReference SourceFiles='A.csproj' Reference='System.Xml' />", ("A.csproj", NoReferences));
+            Assert.Equal(0, noReferences.ExitCode);
+            Assert.Contains("<Reference Include=\"System.Xml\" />", noReferences.Read("A.csproj"));
         }
 
         [Fact]
@@ -79,6 +89,10 @@ namespace SomeUsefulTasks.Tests
             string project = run.Read("A.csproj");
             Assert.Contains("<DefineConstants>CHANGED</DefineConstants>", project);
             Assert.Contains("<DefineConstants>TRACE</DefineConstants>", project);
+
+            using var everyConfiguration = new TaskRun("<SomeUsefulTasks.MSBuild.ChangeProjectBuildSetting SourceFiles='A.csproj' Setting='DefineConstants' NewValue='CHANGED' />", ("A.csproj", TaskRun.SampleProject));
+            Assert.Equal(0, everyConfiguration.ExitCode);
+            Assert.DoesNotContain("<DefineConstants>TRACE</DefineConstants>", everyConfiguration.Read("A.csproj"));
         }
 
         [Fact]

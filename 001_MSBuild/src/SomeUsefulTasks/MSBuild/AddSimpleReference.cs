@@ -37,7 +37,7 @@ namespace SomeUsefulTasks.MSBuild
                     XmlNamespaceManager xmlnsManager = new XmlNamespaceManager(xmldoc.NameTable);
                     xmlnsManager.AddNamespace("MS", Utils.MSBUILD_NAMESPACE_URI);
                     XmlElement referenceListElement = xmldoc.SelectSingleNode("//MS:ItemGroup/MS:Reference", xmlnsManager) as XmlElement;
-                    XmlElement itemGroup = referenceListElement.ParentNode as XmlElement;
+                    XmlElement itemGroup = referenceListElement != null ? referenceListElement.ParentNode as XmlElement : xmldoc.DocumentElement.AppendChild(xmldoc.CreateElement("ItemGroup", Utils.MSBUILD_NAMESPACE_URI)) as XmlElement;
                     if (itemGroup != null)
                     {
                         //check if the reference is not already in this project

@@ -59,7 +59,7 @@ namespace SomeUsefulTasks.MSBuild
                     {
                         if (propertyGroup.Attributes["Condition"] != null)
                         {
-                            if ((ConfigurationType.Equals("All", StringComparison.CurrentCultureIgnoreCase)) ||
+                            if ((ConfigurationType == null) || (ConfigurationType.Equals("All", StringComparison.CurrentCultureIgnoreCase)) ||
                                 (propertyGroup.Attributes["Condition"].Value.Contains(ConfigurationType)))
                             {
                                 if (propertyGroup[Setting] != null)
