@@ -68,8 +68,7 @@ namespace SomeUsefulTasks.MSBuild
                                 }
                                 else
                                 {
-                                    XmlElement tmpNode = xmldoc.CreateElement(Setting, Utils.MSBUILD_NAMESPACE_URI);
-                                    propertyGroup.AppendChild(tmpNode);
+                                    propertyGroup.AppendChild(xmldoc.CreateElement(Setting, Utils.MSBUILD_NAMESPACE_URI));
                                     ModifySetting(propertyGroup[Setting]);
                                     Log.LogWarning("Element was created");
                                 }
